@@ -246,7 +246,7 @@ namespace AccountPortal.WebApp.Pages
                     {
                         // Entitlements are fetched one account at a time, so the export makes one
                         // request per listed account.
-                        var entitlements = await ProductService.GetEMSEntitlements(o.ID);
+                        var entitlements = await ProductService.GetEMSEntitlements(o.ID, null);
                         foreach (var e in entitlements)
                         {
                             AddEntitlementItem(serialNumbers, o.ID, e.SerialNumber);

@@ -47,10 +47,10 @@ namespace AccountPortal.WebApp.Services {
 
         public async Task<HttpResponseMessage> RegisterAccountUser( AccountUser user ) {
             // The response is returned without a status check, and the caller must inspect it.
-            return await _httpClient.PostAsJsonAsync<AccountUser>( "AzureADUser/RegisterAccountUser", user, null );
+            return await _httpClient.PostAsJsonAsync<AccountUser>( "AzureADUser/RegisterAccountUser", user );
         }
        public async Task<HttpResponseMessage> Register( AzureADUser user ) {
-            return await _httpClient.PostAsJsonAsync<AzureADUser>( "AzureADUser/Register", user, null );
+            return await _httpClient.PostAsJsonAsync<AzureADUser>( "AzureADUser/Register", user );
         }
 
         public async Task<AzureADUser[]> SearchUsers( string searchText ) {
@@ -58,7 +58,7 @@ namespace AccountPortal.WebApp.Services {
         }
 
         public async Task<HttpResponseMessage> ResetPassword(AzureADUser user) {
-            return await _httpClient.PostAsJsonAsync<AzureADUser>("AzureADUser/ResetPassword", user, null);
+            return await _httpClient.PostAsJsonAsync<AzureADUser>("AzureADUser/ResetPassword", user);
         }
     }
 }

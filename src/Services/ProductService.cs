@@ -71,7 +71,7 @@ namespace AccountPortal.WebApp.Services {
         /// below.
         /// </summary>
         public async Task<HttpResponseMessage> UpdateProduct( Product product ) {
-            return await _httpClient.PostAsJsonAsync<Product>("Product/UpdateProduct", product, null);
+            return await _httpClient.PostAsJsonAsync<Product>("Product/UpdateProduct", product);
         }
 
         public async Task<Product[]> GetAccountProducts( string accountID ) {
@@ -87,7 +87,7 @@ namespace AccountPortal.WebApp.Services {
         /// failures throw.
         /// </summary>
         public async Task UpdateRegionProduct( RegionProduct product ) {
-            await _httpClient.PostAsJsonAsync<RegionProduct>( "Product/UpdateRegionProduct", product, null );
+            await _httpClient.PostAsJsonAsync<RegionProduct>( "Product/UpdateRegionProduct", product );
         }
     }
 }

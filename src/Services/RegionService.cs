@@ -30,7 +30,7 @@ namespace AccountPortal.WebApp.Services {
         /// UpsertRegionLink and DeleteRegionLink.
         /// </summary>
         public async Task UpdateRegionContacts( RegionContact contactInfo ) {
-            await _httpClient.PostAsJsonAsync<RegionContact>($"Region/UpdateRegionContacts", contactInfo, null);
+            await _httpClient.PostAsJsonAsync<RegionContact>($"Region/UpdateRegionContacts", contactInfo);
         }
 
         public async Task<bool> RegisterRegion( string isoRegion ) {
@@ -50,14 +50,14 @@ namespace AccountPortal.WebApp.Services {
         }
 
         public async Task UpsertRegionLink( RegionLink link ) {
-            await _httpClient.PostAsJsonAsync<RegionLink>("Region/UpdateRegionLink", link, null);
+            await _httpClient.PostAsJsonAsync<RegionLink>("Region/UpdateRegionLink", link);
         }
 
         /// <summary>
         /// Deletion is sent as a POST carrying the whole link as JSON, not as an HTTP DELETE.
         /// </summary>
         public async Task DeleteRegionLink( RegionLink link ) {
-            await _httpClient.PostAsJsonAsync<RegionLink>("Region/DeleteRegionLink", link, null);
+            await _httpClient.PostAsJsonAsync<RegionLink>("Region/DeleteRegionLink", link);
         }
 
         public async Task<RegionLink[]> GetAccountRegionLinks( string accountID ) {
