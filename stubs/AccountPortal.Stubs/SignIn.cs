@@ -91,7 +91,9 @@ public static class SignIn
             });
         });
 
-        app.MapGet("{tenant}/{policy}/oauth2/v2.0/logout", (string post_logout_redirect_uri) => Results.Redirect(post_logout_redirect_uri ?? "/"));
+        // As an OpenID provider does, the logout hands the state back with the redirect.
+        app.MapGet("{tenant}/{policy}/oauth2/v2.0/logout", (string post_logout_redirect_uri, string state) =>
+            Results.Redirect(state == null ? post_logout_redirect_uri : $"{post_logout_redirect_uri}?state={Uri.EscapeDataString(state)}"));
     }
 
     /// <summary>

@@ -1,0 +1,19 @@
+import { test } from 'node:test';
+import assert from 'node:assert/strict';
+import { app, fillSignIn, openApp, see, signIn, users } from './helpers.mjs';
+
+test('a wrong password is refused; sign-in shows the first name; logging out ends at the start', async () => {
+    const page = await openApp();
+    await page.waitForSelector('#email');
+    await fillSignIn(page, [users.mia[0], 'Wrong-Passw0rd']);
+    await see(page, 'Wrong email or password.');
+    await fillSignIn(page, users.mia);
+    await see(page, 'WelcomeUser, Mia');
+
+    await page.click('a.user-icon');
+    await see(page, 'mia@northwind.test');
+    await page.click('#logout');
+    await page.waitForSelector('#email');
+    assert.match(page.url(), /authorize/);
+    await page.context().close();
+});
