@@ -49,3 +49,9 @@ export async function signIn(user, path = '/') {
 export async function see(page, text, root = 'body') {
     await page.locator(root).getByText(text, { exact: false }).first().waitFor();
 }
+
+/** Waits until an input under root holds a value that starts with the text. */
+export async function seeValue(page, text, root = 'body') {
+    await page.waitForFunction(([root, text]) =>
+        [...document.querySelectorAll(`${root} input`)].some(i => i.value.startsWith(text)), [root, text]);
+}

@@ -74,6 +74,7 @@ public class ProductKeyInfoDialog : ComponentBase
         userRole = await UserService.GetUserRole(null);
         account = await AccountService.GetAccount(AccountID);
         entitlement = await ProductService.GetEMSEntitlement(AccountID, EntitlementKey);
+        ReplaceConcurrent(entitlement);
 
         // This must run before rendering because it sets releaseUserExceeded, which
         // BuildSingleUserName reads.
@@ -321,7 +322,7 @@ public class ProductKeyInfoDialog : ComponentBase
 
     private void BuildSingleUserName(RenderTreeBuilder builder)
     {
-        builder.OpenElement(0, "form");
+        builder.OpenElement(0, "div");
 
         builder.OpenElement(1, "label");
         builder.AddAttribute(2, "class", "col-form-label");
@@ -363,7 +364,7 @@ public class ProductKeyInfoDialog : ComponentBase
 
     private void BuildSingleUserReleases(RenderTreeBuilder builder)
     {
-        builder.OpenElement(0, "form");
+        builder.OpenElement(0, "div");
 
         builder.OpenElement(1, "label");
         builder.AddAttribute(2, "class", "col-form-label");
