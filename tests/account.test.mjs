@@ -19,10 +19,10 @@ test('login page shows the region and its sales phone, GB without a region', asy
 test('overview: Admin and Support filter the account list', async () => {
     for (const user of [users.admin, users.support]) {
         const page = await signIn(user);
-        await see(page, 'Tailspin Toys');
-        await page.fill('#accountFilter', 'northwind');
+        await see(page, 'Northwind AB');
+        await page.fill('#accountFilter', 'ltd');
         await page.press('#accountFilter', 'Enter');
-        await page.locator('text=Tailspin Toys').waitFor({ state: 'detached' });
+        await page.locator('text=Northwind AB').waitFor({ state: 'detached' });
         await see(page, 'Northwind Ltd');
         await page.context().close();
     }

@@ -202,17 +202,17 @@ namespace AccountPortal.WebApp.Pages
 
         protected async Task OnSearchAccount(EditContext editContext)
         {
-            Navigation.NavigateTo($"/superadmin/search/{AccountSearchType}/" + HttpUtility.UrlEncode(Input.Account));
+            Navigation.NavigateTo($"/superadmin/search/{AccountSearchType}/" + Uri.EscapeDataString(Input.Account));
         }
 
         protected async Task OnSearchProductKey(EditContext editContext)
         {
-            Navigation.NavigateTo($"/superadmin/search/{ProductKeySearchType}/" + HttpUtility.UrlEncode(Input.ProductKey));
+            Navigation.NavigateTo($"/superadmin/search/{ProductKeySearchType}/" + Uri.EscapeDataString(Input.ProductKey));
         }
 
         protected async Task OnSearchUsers(EditContext editContext)
         {
-            Navigation.NavigateTo($"/superadmin/search/{UserSearchType}/" + HttpUtility.UrlEncode(Input.User));
+            Navigation.NavigateTo($"/superadmin/search/{UserSearchType}/" + Uri.EscapeDataString(Input.User));
         }
 
         protected async Task ExportAccountsCSVFile()
