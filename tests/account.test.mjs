@@ -129,6 +129,7 @@ test('general: an Admin renames and changes region, an empty name is refused, a 
     await seeValue(page, 'Northwind Nordic AB');
     assert.equal(await page.inputValue('#region'), 'SE');
     await page.fill('#customer', 'Northwind AB');
+    await page.selectOption('#region', 'SE-Skane');
     await page.click('text=Save');
     await see(page, 'UpdatedSuccessfully');
     await page.context().close();
