@@ -151,5 +151,8 @@ test('cancel session: No and Yes both return to the return address', async () =>
     await see(page, 'CancelQuestion [Garbelio Viewer - mia]');
     await yes(page);
     await page.waitForURL(app + '/account/productkeys/northwind-ltd');
+    await page.goto(app + path.replace('NWL-VIEW-0002', 'NWA-PLAN-0004'));
+    await yes(page);
+    await see(page, '404', 'h5.validation-error');
     await page.context().close();
 });

@@ -159,6 +159,16 @@ test('super admin users: admins, directory search, add a user, reset a password 
     await see(page, 'mia@northwind.test', '#foundUsers');
 
     await click(page, 'AddUser');
+    await page.fill('#email', 'dina.example.test');
+    await click(page, 'Add', '.modal-content');
+    await see(page, 'EmailInvalid', '.modal-content');
+    await page.fill('#email', 'mia@northwind.test');
+    await page.fill('#firstname', 'Mia');
+    await page.fill('#lastname', 'Again');
+    await page.fill('#password', 'Mia-Passw0rd');
+    await page.fill('#confirmpassword', 'Mia-Passw0rd');
+    await click(page, 'Add', '.modal-content');
+    await see(page, 'UserExists', '.modal-content');
     await page.fill('#email', 'dina@example.test');
     await page.fill('#firstname', 'Dina');
     await page.fill('#lastname', 'Directory');
