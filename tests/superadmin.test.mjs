@@ -9,6 +9,12 @@ const no = page => page.getByRole('button', { name: 'No', exact: true }).click()
 // Buttons with an icon have its mark in their name, so a RegExp names them.
 const click = (page, name, root = 'body') => page.locator(root).getByRole('button', { name, exact: true }).click();
 
+async function addDirectoryUser(page, email, firstName, lastName, password) {
+    for (const [field, value] of [['email', email], ['firstname', firstName], ['lastname', lastName], ['password', password], ['confirmpassword', password]])
+        await page.fill(`#${field}`, value);
+    await click(page, 'Add', '.modal-content');
+}
+
 /** Clicks the button and returns the downloaded CSV as text (the export writes UTF-16). */
 async function download(page, button) {
     const [file] = await Promise.all([page.waitForEvent('download'), button.click()]);
@@ -162,19 +168,9 @@ test('super admin users: admins, directory search, add a user, reset a password 
     await page.fill('#email', 'dina.example.test');
     await click(page, 'Add', '.modal-content');
     await see(page, 'EmailInvalid', '.modal-content');
-    await page.fill('#email', 'mia@northwind.test');
-    await page.fill('#firstname', 'Mia');
-    await page.fill('#lastname', 'Again');
-    await page.fill('#password', 'Mia-Passw0rd');
-    await page.fill('#confirmpassword', 'Mia-Passw0rd');
-    await click(page, 'Add', '.modal-content');
+    await addDirectoryUser(page, 'mia@northwind.test', 'Mia', 'Again', 'Mia-Passw0rd');
     await see(page, 'UserExists', '.modal-content');
-    await page.fill('#email', 'dina@example.test');
-    await page.fill('#firstname', 'Dina');
-    await page.fill('#lastname', 'Directory');
-    await page.fill('#password', 'Dina-Passw0rd');
-    await page.fill('#confirmpassword', 'Dina-Passw0rd');
-    await click(page, 'Add', '.modal-content');
+    await addDirectoryUser(page, 'dina@example.test', 'Dina', 'Directory', 'Dina-Passw0rd');
     await page.locator('.modal-content').waitFor({ state: 'detached' });
     await page.fill('#userSearch', 'dina');
     await click(page, 'Search');
