@@ -15,7 +15,7 @@ public static class Backend
     public static void Map(WebApplication app, Store store)
     {
         // OpenService: the login page calls these before sign-in.
-        app.MapGet("Region/RegionContacts/{code}", (string code) => store.Contacts.FirstOrDefault(c => c.Region == code) ?? new RegionContact { Region = code });
+        app.MapGet("Region/RegionContacts/{code}", (string code) => store.ContactsOf(code));
         app.MapGet("Region/{code}/{language}", (string code, string language) =>
             store.Regions.FirstOrDefault(r => r.ID == code) is Region region ? Results.Ok(store.Named(region)) : Results.NotFound());
 
@@ -33,7 +33,8 @@ public static class Backend
     {
         api.MapGet("User/Register", (HttpContext context) =>
         {
-            foreach (var member in store.Members.Where(m => Store.Same(m.Email, SignIn.Caller(context))))
+            string caller = SignIn.Caller(context);
+            foreach (var member in store.Members.Where(m => Store.Same(m.Email, caller)))
                 member.LastLoginTime = DateTime.UtcNow;
             return true;
         });
@@ -188,11 +189,7 @@ public static class Backend
     {
         api.MapGet("Region/GetAll/{language}/{includeSubRegions}", (string language, bool includeSubRegions) =>
             store.Regions.Where(r => includeSubRegions || string.IsNullOrEmpty(r.SubRegion)).Select(store.Named).ToArray());
-        api.MapGet("Region/AccountRegionContacts/{accountID}", (string accountID) =>
-        {
-            string iso = store.Iso(store.Account(accountID)?.Region);
-            return store.Contacts.FirstOrDefault(c => c.Region == iso) ?? new RegionContact { Region = iso };
-        });
+        api.MapGet("Region/AccountRegionContacts/{accountID}", (string accountID) => store.ContactsOf(store.Iso(store.Account(accountID)?.Region)));
         api.MapPost("Region/UpdateRegionContacts", (RegionContact contact) =>
         {
             store.Contacts.RemoveAll(c => c.Region == contact.Region);
@@ -217,12 +214,8 @@ public static class Backend
             store.Regions.Add(new Region { ID = $"{iso}-{subRegion}", ISOCode = iso, SubRegion = subRegion });
             return Results.Ok(true);
         });
-        api.MapGet("Region/RegionLinks/{code}", (string code) => store.Links.Where(l => l.Region == code).OrderBy(l => l.Order).ToArray());
-        api.MapGet("Region/AccountRegionLinks/{accountID}", (string accountID) =>
-        {
-            string iso = store.Iso(store.Account(accountID)?.Region);
-            return store.Links.Where(l => l.Region == iso).OrderBy(l => l.Order).ToArray();
-        });
+        api.MapGet("Region/RegionLinks/{code}", (string code) => store.LinksOf(code));
+        api.MapGet("Region/AccountRegionLinks/{accountID}", (string accountID) => store.LinksOf(store.Iso(store.Account(accountID)?.Region)));
         api.MapPost("Region/UpdateRegionLink", (RegionLink link) =>
         {
             if (store.Links.RemoveAll(l => l.ID == link.ID) == 0)
@@ -307,6 +300,5 @@ public static class Backend
 
     private static StoredKey AccountKey(Store store, string accountID, string key) => store.Keys.FirstOrDefault(k => k.AccountID == accountID && k.Key == key);
 
-    private static IResult Public(AzureADUser user) => user == null ? Results.NotFound()
-        : Results.Ok(new AzureADUser { Email = user.Email, FirstName = user.FirstName, LastName = user.LastName, LoginProvider = user.LoginProvider });
+    private static IResult Public(AzureADUser user) => user == null ? Results.NotFound() : Results.Ok(Store.WithoutPassword(user));
 }

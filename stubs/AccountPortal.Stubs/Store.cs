@@ -126,7 +126,14 @@ public class Store
 
     public AzureADUser[] SearchUsers(string text) => Users
         .Where(u => Has(u.Email, text) || Has($"{u.FirstName} {u.LastName}", text))
-        .Select(u => new AzureADUser { Email = u.Email, FirstName = u.FirstName, LastName = u.LastName, LoginProvider = u.LoginProvider }).ToArray();
+        .Select(WithoutPassword).ToArray();
+
+    public static AzureADUser WithoutPassword(AzureADUser user) =>
+        new AzureADUser { Email = user.Email, FirstName = user.FirstName, LastName = user.LastName, LoginProvider = user.LoginProvider };
+
+    public RegionContact ContactsOf(string regionCode) => Contacts.FirstOrDefault(c => c.Region == regionCode) ?? new RegionContact { Region = regionCode };
+
+    public RegionLink[] LinksOf(string regionCode) => Links.Where(l => l.Region == regionCode).OrderBy(l => l.Order).ToArray();
 
     /// <summary>Catalog products the account holds keys for, each with its region's details.</summary>
     public Product[] AccountProducts(string accountID)
