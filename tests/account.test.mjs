@@ -67,6 +67,13 @@ test('nav menu: links by role, support phone and account name', async () => {
     const admin = await signIn(users.super);
     await admin.locator('nav a', { hasText: 'SuperAdmin' }).waitFor();
     await admin.context().close();
+
+    // An unknown account's name fails to load in the menu; the app goes on working.
+    const lost = await signIn(users.carl, '/account/productkeys/gone');
+    await lost.evaluate(() => Blazor.navigateTo('/account/productkeys/northwind-ltd'));
+    await lost.click('text=NWL-PLAN-0001');
+    await seeValue(lost, 'SN-1001', '.modal-content');
+    await lost.context().close();
 });
 
 test('product keys: all products, then one product from the overview', async () => {
@@ -79,6 +86,14 @@ test('product keys: all products, then one product from the overview', async () 
     await see(page, 'NWL-VIEW-0002');
     assert.equal(await page.locator('text=NWL-SYNC-0003').count(), 0);
     await page.context().close();
+
+    // The Account column shows for a customer's account and not for one where the user is a member.
+    const otto = await signIn(users.otto, '/account/productkeys/northwind-ab');
+    await see(otto, 'Northwind AB', 'table');
+    await otto.evaluate(() => Blazor.navigateTo('/account/productkeys/northwind-ltd'));
+    await see(otto, 'NWL-PLAN-0001', 'table');
+    assert.equal(await otto.locator('table').getByText('Northwind AB').count(), 0);
+    await otto.context().close();
 });
 
 test('key info: details, maximum releases, reset and release of the single user', async () => {
@@ -121,6 +136,9 @@ test('general: an Admin renames and changes region, an empty name is refused, a 
     await page.fill('#customer', '');
     await page.click('text=Save');
     await see(page, 'NameEmpty');
+    await page.fill('#customer', ' ');
+    await page.click('text=Save');
+    await see(page, 'SavingError');
     await page.fill('#customer', 'Northwind Nordic AB');
     await page.selectOption('#region', 'SE');
     await page.click('text=Save');

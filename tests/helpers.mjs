@@ -10,7 +10,12 @@ export const users = {
     carl: ['carl@northwind.test', 'Carl-Passw0rd'],
     mia: ['mia@northwind.test', 'Mia-Passw0rd'],
     nora: ['nora@example.test', 'Nora-Passw0rd'],
+    otto: ['otto@example.test', 'Otto-Passw0rd'],
 };
+
+/** Makes the backend answer requests to the path (a glob) with the status, as a failing server would. */
+export const failBackend = (page, path, status = 500) => page.route(`https://localhost:5001/${path}`,
+    route => route.fulfill({ status, headers: { 'access-control-allow-origin': '*' } }));
 
 let browser;
 before(async () => {

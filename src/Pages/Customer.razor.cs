@@ -118,7 +118,7 @@ namespace AccountPortal.WebApp.Pages
                 if (response.IsSuccessStatusCode)
                     validationOKMessage = Loc["UpdatedSuccessfully"];
                 else
-                    throw new System.Exception("Could not save account");
+                    throw new HttpRequestException("Could not save account");
             }
             catch (HttpRequestException e)
             {

@@ -75,6 +75,9 @@ namespace AccountPortal.WebApp.Pages
         {
             entitlements = null;
             selectedEntitlement = null;
+            accountName = null;
+            // Kept to tell whether the route moved on while this load was awaiting.
+            string loadingAccountID = AccountID, loadingProduct = Product;
             // Set before GetAccountName, which reads the account id back from AppState.
             AppState.AccountID = AccountID;
             role = await UserService.GetUserRole(AccountID);
@@ -90,7 +93,8 @@ namespace AccountPortal.WebApp.Pages
             // ToDictionary throws if two products share a Name, so product names must be unique.
             productIcons = products.ToDictionary(p=>p.Name, p=>p.Icon);
             var result = await ProductService.GetEMSEntitlements(AccountID, Product == ShowAll ? null : Product);
-            entitlements = result; 
+            if (loadingAccountID == AccountID && loadingProduct == Product)
+                entitlements = result; 
         }
 
         /// <summary>

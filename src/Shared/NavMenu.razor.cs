@@ -63,7 +63,7 @@ namespace AccountPortal.WebApp.Shared
         /// Runs after every render. The StateHasChanged below causes another render and another
         /// call here, so the account check is what keeps this from fetching in a loop.
         /// </summary>
-        protected override async void OnAfterRender(bool firstRender)
+        protected override async Task OnAfterRenderAsync(bool firstRender)
         {
             if (!string.IsNullOrEmpty(AppState.AccountID) && accountID != AppState.AccountID)
             {
@@ -84,7 +84,7 @@ namespace AccountPortal.WebApp.Shared
                 AppState.Role = role;
             }
 
-            base.OnAfterRender(firstRender);
+            await base.OnAfterRenderAsync(firstRender);
         }
         public void Dispose()
         {
