@@ -2,7 +2,7 @@
 import { test } from 'node:test';
 import assert from 'node:assert/strict';
 import { readFile } from 'node:fs/promises';
-import { app, fillSignIn, openApp, see, seeValue, signIn, users } from './helpers.mjs';
+import { app, failBackend, fillSignIn, openApp, see, seeValue, signIn, users } from './helpers.mjs';
 
 const yes = page => page.getByRole('button', { name: 'Yes', exact: true }).click();
 const no = page => page.getByRole('button', { name: 'No', exact: true }).click();
@@ -38,6 +38,14 @@ test('add key: required, on the account, invalid, used, then a free key confirme
     await see(page, 'KeyAssociatedWithCompany Fabrikam AB. AreYouSure');
     await yes(page);
     await see(page, 'FREE-VIEW-1002', 'table');
+
+    await click(page, /AddKey$/);
+    await page.fill('#productkey', 'FREE-SYNC-1003');
+    await click(page, 'Add', '.modal-content');
+    await see(page, 'Litware Inc');
+    await failBackend(page, 'Account/RegisterKey/**');
+    await yes(page);
+    await see(page, '500', '.received-exception');
     await page.context().close();
 });
 
@@ -111,6 +119,14 @@ test('create a customer account from a free key', async () => {
     await see(page, 'Contoso Ltd', 'nav');
     await page.click('nav >> text=Account');
     await see(page, 'FREE-PLAN-1001', 'table');
+
+    await page.goto(app + '/superadmin/accounts');
+    await page.fill('#productkey', 'FREE-SYNC-1003');
+    await click(page, 'Add');
+    await see(page, 'KeyAssociatedCompany Litware Inc');
+    await failBackend(page, 'Account/RegisterAccount/**');
+    await yes(page);
+    await see(page, '500', '.received-exception');
     await page.context().close();
 });
 

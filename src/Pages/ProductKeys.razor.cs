@@ -139,7 +139,7 @@ namespace AccountPortal.WebApp.Pages
         /// Only a "yes" registers the key typed in the dialog. The list is then reloaded through
         /// OnParametersSetAsync so the new key appears. A "no" only re-renders.
         /// </summary>
-        public async void VerifyCustomer_CloseDialog(bool isValidSubmit)
+        public async Task VerifyCustomer_CloseDialog(bool isValidSubmit)
         {
             if (isValidSubmit)
             {

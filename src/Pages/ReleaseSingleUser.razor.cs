@@ -61,7 +61,7 @@ namespace AccountPortal.WebApp.Pages
         /// Blazor re-renders when the handler reaches its first await, so showProgress set here
         /// becomes visible while the release runs.
         /// </summary>
-        public async void ReleaseSingleUserQuestion_CloseDialog(bool isValidSubmit)
+        public async Task ReleaseSingleUserQuestion_CloseDialog(bool isValidSubmit)
         {
             openDialog = false;
             if (isValidSubmit)

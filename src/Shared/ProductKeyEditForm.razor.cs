@@ -95,9 +95,9 @@ namespace AccountPortal.WebApp.Shared
         }
 
         /// <summary>
-        /// Bound as a plain Action&lt;bool&gt;, so the callback does not await the registration.
+        /// The callback awaits the registration, so a failed request reaches the error boundary.
         /// </summary>
-        public async void VerifyCustomer_CloseDialog(bool isValidSubmit)
+        public async Task VerifyCustomer_CloseDialog(bool isValidSubmit)
         {
             StateHasChanged();
 
