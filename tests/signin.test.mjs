@@ -1,6 +1,6 @@
 import { test } from 'node:test';
 import assert from 'node:assert/strict';
-import { app, fillSignIn, openApp, see, signIn, users } from './helpers.mjs';
+import { app, failBackend, fillSignIn, openApp, see, signIn, users } from './helpers.mjs';
 
 test('a wrong password is refused; sign-in shows the first name; logging out ends at the start', async () => {
     const page = await openApp();
@@ -10,7 +10,11 @@ test('a wrong password is refused; sign-in shows the first name; logging out end
     await fillSignIn(page, users.mia);
     await see(page, 'WelcomeUser, Mia');
 
+    await failBackend(page, 'AzureADUser');
     await page.click('a.user-icon');
+    await see(page, '500', '.received-exception');
+    await page.unrouteAll();
+    await page.reload();
     await see(page, 'mia@northwind.test');
     await page.click('#logout');
     await page.waitForSelector('#email');

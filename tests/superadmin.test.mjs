@@ -169,6 +169,13 @@ test('account users: add a directory user, add a new one through the dialog, del
     await page.waitForURL(app + '/account/users/northwind-ab');
     await see(page, 'new.member@example.test', 'table');
     assert.equal(await page.locator('text=nora@example.test').count(), 0);
+
+    // A failed directory lookup shows its error and opens no dialog to create the user.
+    await failBackend(page, 'AzureADUser/*');
+    await page.fill('#newUserEmail', 'someone@example.test');
+    await click(page, 'Add');
+    await see(page, '500', '.received-exception');
+    assert.equal(await page.locator('.modal-content').count(), 0);
     await page.context().close();
 });
 

@@ -27,6 +27,7 @@ namespace AccountPortal.WebApp.Services {
                         LoginProvider = "User@NotFound.com"
                     };
                 }
+                throw;
             }
             return adUser;
         }
@@ -37,10 +38,11 @@ namespace AccountPortal.WebApp.Services {
                 adUser = await _httpClient.GetFromJsonAsync<AzureADUser>( $"AzureADUser/{email}" );
             }
             catch ( HttpRequestException e ) {
-                // A 404 and every other HttpRequestException both end as null, so callers cannot
-                // tell a missing user from a failed request.
+                // A 404 ends as null; any other failure reaches the caller, so a failed request is
+                // not taken for a missing user.
                 if ( e.StatusCode == System.Net.HttpStatusCode.NotFound )
                     return null;
+                throw;
             }
             return adUser;
         }
