@@ -282,6 +282,15 @@ test('setup: contacts, products, links, region products and sub-regions', async 
     await page.locator(`${regionProducts} option[value="VIEW"]`).waitFor({ state: 'attached' });
     await page.selectOption(`${regionProducts} #products`, 'VIEW');
     assert.equal(await page.inputValue('#description'), 'View, measure and mark up drawings.');
+
+    await failBackend(page, 'Region/UpdateRegionContacts');
+    await click(page, 'Update', contacts);
+    await see(page, '500', '.received-exception');
+    await page.reload();
+    await failBackend(page, 'Product/UpdateRegionProduct');
+    await page.locator(`${regionProducts} option[value="VIEW"]`).waitFor({ state: 'attached' });
+    await click(page, 'Update', regionProducts);
+    await see(page, '500', '.received-exception');
     await page.context().close();
 });
 

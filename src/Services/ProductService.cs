@@ -67,8 +67,8 @@ namespace AccountPortal.WebApp.Services {
         }
 
         /// <summary>
-        /// Returns the response so the caller can check the status, unlike UpdateRegionProduct
-        /// below.
+        /// Returns the response so the caller can check the status; UpdateRegionProduct below
+        /// throws instead.
         /// </summary>
         public async Task<HttpResponseMessage> UpdateProduct( Product product ) {
             return await _httpClient.PostAsJsonAsync<Product>("Product/UpdateProduct", product);
@@ -83,11 +83,10 @@ namespace AccountPortal.WebApp.Services {
         }
 
         /// <summary>
-        /// The response is discarded, so an error status does not reach the caller. Only transport
-        /// failures throw.
+        /// An error status throws HttpRequestException, as transport failures do.
         /// </summary>
         public async Task UpdateRegionProduct( RegionProduct product ) {
-            await _httpClient.PostAsJsonAsync<RegionProduct>( "Product/UpdateRegionProduct", product );
+            ( await _httpClient.PostAsJsonAsync<RegionProduct>( "Product/UpdateRegionProduct", product ) ).EnsureSuccessStatusCode();
         }
     }
 }

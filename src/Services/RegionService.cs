@@ -26,11 +26,11 @@ namespace AccountPortal.WebApp.Services {
         }
 
         /// <summary>
-        /// The response is discarded, so a failing status is not reported. This also applies to
-        /// UpsertRegionLink and DeleteRegionLink.
+        /// A failing status throws HttpRequestException. This also applies to UpsertRegionLink
+        /// and DeleteRegionLink.
         /// </summary>
         public async Task UpdateRegionContacts( RegionContact contactInfo ) {
-            await _httpClient.PostAsJsonAsync<RegionContact>($"Region/UpdateRegionContacts", contactInfo);
+            ( await _httpClient.PostAsJsonAsync<RegionContact>($"Region/UpdateRegionContacts", contactInfo) ).EnsureSuccessStatusCode();
         }
 
         public async Task<bool> RegisterRegion( string isoRegion ) {
@@ -50,14 +50,14 @@ namespace AccountPortal.WebApp.Services {
         }
 
         public async Task UpsertRegionLink( RegionLink link ) {
-            await _httpClient.PostAsJsonAsync<RegionLink>("Region/UpdateRegionLink", link);
+            ( await _httpClient.PostAsJsonAsync<RegionLink>("Region/UpdateRegionLink", link) ).EnsureSuccessStatusCode();
         }
 
         /// <summary>
         /// Deletion is sent as a POST carrying the whole link as JSON, not as an HTTP DELETE.
         /// </summary>
         public async Task DeleteRegionLink( RegionLink link ) {
-            await _httpClient.PostAsJsonAsync<RegionLink>("Region/DeleteRegionLink", link);
+            ( await _httpClient.PostAsJsonAsync<RegionLink>("Region/DeleteRegionLink", link) ).EnsureSuccessStatusCode();
         }
 
         public async Task<RegionLink[]> GetAccountRegionLinks( string accountID ) {
