@@ -90,7 +90,7 @@ public class AddSubRegionForm : ComponentBase
 
             // FirstOrDefault gives null when the reloaded list has no exact match, which leaves
             // nothing selected.
-            Input.SubRegion = subRegions.Where(s => s.ISOCode == Input.ISORegion && s.SubRegion == Input.NewSubRegion).Select(s => s.SubRegion).FirstOrDefault();
+            Input.SubRegion = subRegions.Where(s => s.ISOCode == Input.ISORegion && s.SubRegion == Input.NewSubRegion).Select(s => s.ID).FirstOrDefault();
         }
         catch (HttpRequestException exc)
         {

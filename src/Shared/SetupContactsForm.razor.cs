@@ -52,6 +52,7 @@ namespace AccountPortal.WebApp.Shared
             if (regions.Any())
             {
                 RegionContactInfo = await RegionService.GetRegionContacts(regions[0].ISOCode);
+                contactsEditContext = new EditContext(RegionContactInfo);
                 // The dropdown's value follows SelectedRegion.ID, so setting it here preselects
                 // the first region to match the contacts just loaded.
                 SelectedRegion.ID = regions[0].ISOCode;
@@ -68,6 +69,7 @@ namespace AccountPortal.WebApp.Shared
 
             // fetch contact details
             RegionContactInfo = await RegionService.GetRegionContacts(region);
+            contactsEditContext = new EditContext(RegionContactInfo);
         }
 
         // Submit

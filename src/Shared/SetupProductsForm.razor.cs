@@ -77,6 +77,7 @@ namespace AccountPortal.WebApp.Shared
         protected async Task ValidFormSubmitted(EditContext editContext) 
         { 
             var responseMessage = await ProductService.UpdateProduct(SelectedProduct);
+            validationErrorMessage = validationOKMessage = string.Empty;
 
             // On failure, a null reason phrase falls back to the status code's name, for example
             // "NotFound".

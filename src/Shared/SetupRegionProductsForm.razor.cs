@@ -46,8 +46,8 @@ namespace AccountPortal.WebApp.Shared
             SelectedRegion = new();
             regionEditContext = new(SelectedRegion);
             SelectedProduct = new();
-            // This context is built over the blank product created here. Later assignments replace
-            // SelectedProduct with other objects and do not rebuild the context.
+            // This context is built over the blank product created here. Each later assignment
+            // that replaces SelectedProduct builds a new context over the new object.
             productEditContext = new(SelectedProduct);
 
             // The UI culture name, such as "en-US", is passed so regions come back for the current
@@ -62,6 +62,7 @@ namespace AccountPortal.WebApp.Shared
                 {
                     // Default to first product in the region
                     SelectedProduct = regionProducts[0];
+                    productEditContext = new(SelectedProduct);
                 }
             }
         }
@@ -84,6 +85,7 @@ namespace AccountPortal.WebApp.Shared
                 // This region has no products -- create a blank one
                 SelectedProduct = new() { Region = region};
             }
+            productEditContext = new(SelectedProduct);
         }
 
         /// <summary>
@@ -94,6 +96,7 @@ namespace AccountPortal.WebApp.Shared
             // product is the option value, which is a ProductKey written by BuildProductOptions.
             // FirstOrDefault gives null when no product has that key.
             SelectedProduct = regionProducts.FirstOrDefault(p => p.ProductKey == product);
+            productEditContext = new(SelectedProduct);
         }
 
         protected async Task ValidFormSubmitted(EditContext editContext)
