@@ -27,7 +27,7 @@ namespace AccountPortal.WebApp.Pages
         public AzureADUserService AzureADUserService { get; set; }
         [Inject] private NavigationManager Navigation { get; set; }
         [Inject] private IStringLocalizer<NavMenu> LocNav { get; set; }
-        [Inject] private IStringLocalizer<DeleteUser> Loc { get; set; }
+        [Inject] private IStringLocalizer<ResetPassword> Loc { get; set; }
 
         [Parameter]
         public string UserID { get; set; }
@@ -63,7 +63,7 @@ namespace AccountPortal.WebApp.Pages
             builder.OpenComponent<PageTitle>(0);
             builder.AddAttribute(1, "ChildContent", new RenderFragment(title =>
             {
-                title.AddContent(2, Loc["DeleteUser"]);
+                title.AddContent(2, Loc["ResetPassword"]);
                 title.AddContent(3, " - ");
                 title.AddContent(4, LocNav["Account"]);
                 title.AddContent(5, " - Garbelio");

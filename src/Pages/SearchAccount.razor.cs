@@ -367,7 +367,7 @@ namespace AccountPortal.WebApp.Pages
             else
             {
                 // An account with no entitlement data still gets exactly one row.
-                writer.Write(rowData + ";;;;\n");
+                writer.Write(rowData + ";;;;;\n");
             }
         }
 

@@ -8,8 +8,8 @@ namespace AccountPortal.WebApp.Shared;
 
 
 /// <summary>
-/// Child content always shows with a retry button beneath it, whether or not an error occurred;
-/// CurrentException is never read.
+/// Child content shows with a retry button beneath it; after an error only the button stays, so
+/// the failing child is not rendered again.
 /// </summary>
 [Authorize]
 public class LoginErrorBoundary:ErrorBoundary
@@ -32,7 +32,8 @@ public class LoginErrorBoundary:ErrorBoundary
 
         builder.OpenElement(3, "div");
         builder.AddAttribute(4, "class", "received-exception");
-        builder.AddContent(5, ChildContent);
+        if (CurrentException is null)
+            builder.AddContent(5, ChildContent);
         builder.CloseElement();
         builder.AddMarkupContent(6, "\r\n    ");
 
