@@ -313,7 +313,7 @@ public class AzureADUserDialog : ComponentBase
         builder.AddAttribute(7, "style", "width: 100%");
         if (disabled is not null)
         {
-            builder.AddAttribute(8, "disabled", (object)disabled.Value);
+            builder.AddAttribute(8, "disabled", disabled.Value);
         }
         builder.AddAttribute(9, nameof(InputText.Value), value);
         builder.AddAttribute(10, nameof(InputText.ValueChanged), EventCallback.Factory.Create<string>(this, setter));

@@ -141,7 +141,7 @@ public class AddSubRegionForm : ComponentBase
             formBuilder.OpenElement(6, "label");
             formBuilder.AddAttribute(7, "for", "region");
             formBuilder.AddAttribute(8, "class", "col-form-label");
-            formBuilder.AddContent(9, (string)Loc["Country"]);
+            formBuilder.AddContent(9, Loc["Country"]);
             formBuilder.CloseElement();
             formBuilder.AddMarkupContent(10, "\r\n    ");
 
@@ -177,7 +177,7 @@ public class AddSubRegionForm : ComponentBase
             formBuilder.OpenElement(23, "label");
             formBuilder.AddAttribute(24, "for", "subregion");
             formBuilder.AddAttribute(25, "class", "col-form-label");
-            formBuilder.AddContent(26, (string)Loc["ExistingSubRegions"]);
+            formBuilder.AddContent(26, Loc["ExistingSubRegions"]);
             formBuilder.CloseElement();
             formBuilder.AddMarkupContent(27, "\r\n    ");
 
@@ -213,7 +213,7 @@ public class AddSubRegionForm : ComponentBase
             formBuilder.OpenElement(40, "label");
             formBuilder.AddAttribute(41, "for", "newsubregion");
             formBuilder.AddAttribute(42, "class", "col-form-label");
-            formBuilder.AddContent(43, (string)Loc["NewSubRegion"]);
+            formBuilder.AddContent(43, Loc["NewSubRegion"]);
             formBuilder.CloseElement();
             formBuilder.AddMarkupContent(44, "\r\n    ");
 
@@ -236,7 +236,7 @@ public class AddSubRegionForm : ComponentBase
             formBuilder.OpenElement(55, "button");
             formBuilder.AddAttribute(56, "type", "submit");
             formBuilder.AddAttribute(57, "class", "ds default dark");
-            formBuilder.AddContent(58, (string)Loc["Add"]);
+            formBuilder.AddContent(58, Loc["Add"]);
             formBuilder.CloseElement();
         }));
         builder.CloseComponent();

@@ -42,7 +42,7 @@ public class LoginErrorBoundary:ErrorBoundary
         builder.OpenElement(9, "button");
         builder.AddAttribute(10, "class", "ds default dark");
         builder.AddAttribute(11, "onclick", new Func<Task>(OnLogin));
-        builder.AddContent(12, (string)Loc["TryAgain"]);
+        builder.AddContent(12, Loc["TryAgain"]);
         builder.CloseElement();
         builder.CloseElement();
 
