@@ -126,10 +126,10 @@ namespace AccountPortal.WebApp.Pages
         public async void ProductKeyDialog_OnDialogClose()
         {
             StateHasChanged();
-            var verifyCustomerMessage = ProductKeyDialog.Customers.FirstOrDefault();
-            if (verifyCustomerMessage != null)
+            var customerName = ProductKeyDialog.Customers.FirstOrDefault();
+            if (customerName != null)
             {
-                VerifyCustomerQuestion.Message = $"{Loc["KeyAssociatedWithCompany"]} {verifyCustomerMessage}. {Loc["AreYouSure"]}";
+                VerifyCustomerQuestion.Message = $"{Loc["KeyAssociatedWithCompany"]} {customerName}. {Loc["AreYouSure"]}";
                 VerifyCustomerQuestion.Show();
             }
             
