@@ -155,7 +155,7 @@ public class AzureADUserDialog : ComponentBase
 
     protected async Task ValidFormSubmitted(EditContext editContext)
     {
-        var result = new HttpResponseMessage();
+        HttpResponseMessage result;
 
         // No AccountID registers a standalone user; otherwise the user is registered tied to that
         // account.

@@ -89,8 +89,7 @@ public partial class ProductKeyDialog : ComponentBase
         Customers = null;
         try
         {
-            var customers = await AccountService.Verify(Input.ProductKey, AccountID);
-            Customers = customers;
+            Customers = await AccountService.Verify(Input.ProductKey, AccountID);
         }
         catch (HttpRequestException e)
         {

@@ -62,7 +62,7 @@ namespace AccountPortal.WebApp.Pages {
         protected override void OnAfterRender( bool firstRender ) {
             // Shows the question only after products load and only if the route's Product matches
             // one of the account's product names. Otherwise nothing is shown.
-            if ( !( products == null ) && openDialog && products.Any( p => p.Name == Product ) ) {
+            if ( products != null && openDialog && products.Any( p => p.Name == Product ) ) {
                 CancelSessionQuestion.Message = $"{Loc[ "CancelQuestion" ]} [{ Product } - {User}]";
                 CancelSessionQuestion.Show();
             }

@@ -98,8 +98,7 @@ namespace AccountPortal.WebApp.Pages
                 // again with its ID. With zero accounts and no filter, the markup shows NoAccount.
                 if(accounts.Length == 1)
                 {
-                    var url = $"/{accounts[0].ID}";
-                    Navigation.NavigateTo(url, forceLoad: false, replace: false);
+                    Navigation.NavigateTo($"/{accounts[0].ID}", forceLoad: false, replace: false);
                 }         
                 return;
             }

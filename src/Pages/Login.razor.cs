@@ -64,7 +64,7 @@ public partial class Login
 
         if (string.IsNullOrEmpty(Input.Email))
         {
-            messageStore?.Add(() => Input.Email, $"Email is required");
+            messageStore?.Add(() => Input.Email, "Email is required");
         }
     }
 

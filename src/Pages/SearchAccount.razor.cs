@@ -236,7 +236,7 @@ namespace AccountPortal.WebApp.Pages
             Dictionary<string, List<string>> userLimits = new Dictionary<string, List<string>>();
             Dictionary<string, List<string>> expiryDates = new Dictionary<string, List<string>>();
 
-            if (IncludeExtendedProperties == true)
+            if (IncludeExtendedProperties)
             {
                 columns += ";Serial Number;Contract Type;Licence Type;User Limit;Expiry Date\n";
 
@@ -357,7 +357,7 @@ namespace AccountPortal.WebApp.Pages
                         }
                         else
                         {
-                            sb.Append($";");
+                            sb.Append(";");
                         }
                     }
 

@@ -80,8 +80,7 @@ namespace AccountPortal.WebApp.Shared
             // this. The account ID passed may still be null or empty here.
             if(!AppState.Role.HasValue && authState.User.Identity != null && authState.User.Identity.IsAuthenticated)
             {
-                var role = await UserService.GetUserRole(AppState.AccountID);
-                AppState.Role = role;
+                AppState.Role = await UserService.GetUserRole(AppState.AccountID);
             }
 
             await base.OnAfterRenderAsync(firstRender);
