@@ -50,7 +50,7 @@ export async function signIn(user, path = '/') {
     return page;
 }
 
-/** Waits until the page shows the text; fails with the page's text when it doesn't. */
+/** Waits until the page shows the text under root. */
 export async function see(page, text, root = 'body') {
     await page.locator(root).getByText(text, { exact: false }).first().waitFor();
 }
